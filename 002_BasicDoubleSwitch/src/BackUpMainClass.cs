@@ -3,14 +3,10 @@ using Basic.Framework.Utils.Net.TCP.Client;
 using System.Threading;
 using MFuncClass;
 using System.Net.Sockets;
-using Basic.Framework.Utils.Communication.Serialize;
 using System.Windows.Forms;
 using System.Diagnostics;
 using System.Management;
 using Basic.Framework.Utils.Net.TCP.Server;
-using DevExpress.XtraEditors;
-using DevExpress.LookAndFeel;
-using Basic.Framework.Logging;
 
 
 namespace Basic.DoubleSwitch
@@ -97,7 +93,6 @@ namespace Basic.DoubleSwitch
                     progmagClass = new ProgSwitchClass();
                     netsendClass = new NetSendClass();
                     dbstateClass = new DBStateClass();
-                    // dbswitchClass is created but never started here, yet Stop still stops it.
                     dbswitchClass = new DBSwitchClass();
                     synclogMag = new SyncLogManage();
                     dbbackupMag = new DbBackUpManage();
@@ -105,6 +100,7 @@ namespace Basic.DoubleSwitch
                     //先开启进程监听，防止子程序无法退出
                     netsendClass.Start();
                     dbstateClass.Start();
+                    dbswitchClass.Start();
 
                     // The 5 s pause gives the network and database-state monitors time to report
                     // before program switching and cleanup start.

@@ -51,19 +51,7 @@ namespace Basic.DoubleSwitch
         /// <summary>
         /// 得到是否自动备份接口
         /// </summary>
-        public static String isdbbackup
-        {
-            // The getter always returns "0" whatever the INI holds, so automatic database backup
-            // reads as off everywhere this property is used.
-            get 
-            {
-                return "0";
-            }
-            // The setter discards its value, so the assignment in GetConfig has no effect and
-            // SetConfig always writes "0" back to the INI.
-            set
-            { }
-        }
+        public static String isdbbackup = String.Empty;
 
         /// <summary>
         /// ini配置文件路径
@@ -194,7 +182,6 @@ namespace Basic.DoubleSwitch
             // Only the exact string "1" turns on hot standby in BackUpMainClass; any other value,
             // including a missing key, leaves it off.
             ConfigClass.isbackup = MFuncClass.SysClass.IniReadValue("Backupdb", "isbackup", Application.StartupPath + "\\BackConfig.ini");
-            // This assignment goes through the empty setter, so the value read here is dropped.
             ConfigClass.isdbbackup = MFuncClass.SysClass.IniReadValue("Backupdb", "isdbbackup", Application.StartupPath + "\\BackConfig.ini");
             ConfigClass.dbabnormalchg = MFuncClass.SysClass.IniReadValue("Backupdb", "dbabnormalchg", Application.StartupPath + "\\BackConfig.ini");
             ConfigClass.BackupZbj = MFuncClass.SysClass.IniReadValue("Backupdb", "BackupZbj", Application.StartupPath + "\\BackConfig.ini");
@@ -221,6 +208,10 @@ namespace Basic.DoubleSwitch
             // NetworkErrorTimeOut is read last, after the auto-backup keys, so it is not grouped
             // with the other timeouts.
             ConfigClass.NetworkErrorTimeOut = MFuncClass.SysClass.IniReadValue("Backupdb", "NetworkErrorTimeOut", Application.StartupPath + "\\BackConfig.ini");
+
+            // MySqlConnector 与 SqlClient 都认这种连接字符串
+            ConfigClass.MainConStr = "Server=" + server + ";Database=" + db + ";User ID=" + user + ";Password=" + pass;
+            ConfigClass.BackConStr = "Server=" + bserver + ";Database=" + db + ";User ID=" + user + ";Password=" + pass;
         }
 
         /// <summary>

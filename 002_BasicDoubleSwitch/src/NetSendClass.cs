@@ -5,17 +5,12 @@ using System.Net.Sockets;
 using System.Net;
 using System.Threading;
 
-using Basic.Framework.Utils.GPIO;
 using System.Diagnostics;
 using System.Timers;
 using System.Windows.Forms;
 using Basic.DoubleSwitch;
-using Basic.Framework.Utils.Exception;
 using Basic.Framework.Utils.Net.TCP;
 using Basic.Framework.Utils.Net;
-using Basic.Framework.Utils.Net.UDP;
-using Basic.Framework.Utils.TextUtil;
-using Basic.Framework.Configuration;
 using System.Management;
 using System.Data.SqlClient;
 using System.Security.Cryptography;

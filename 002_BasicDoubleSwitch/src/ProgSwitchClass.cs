@@ -9,7 +9,6 @@ using Basic.Framework.Utils.Log;
 using System.Net.NetworkInformation;
 using MFuncClass;
 using System.ServiceProcess;
-using Basic.Framework.Common;
 using System.Drawing;
 
 namespace Basic.DoubleSwitch

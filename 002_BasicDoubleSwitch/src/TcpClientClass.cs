@@ -4,8 +4,6 @@ using Basic.Framework.Utils.Net.TCP.Client;
 using System.Threading;
 using MFuncClass;
 using System.Net.Sockets;
-using DevExpress.LookAndFeel;
-using Basic.Framework.Utils.Communication.Serialize;
 using System.Data;
 using System.Windows.Forms;
 

@@ -69,19 +69,18 @@ namespace Basic.DoubleSwitch.Dog
                 }
                 else
                 {
-                    // This kills every Dog process, this one included, so the Basic.DoubleSwitch
-                    // loop below may never run if the current process is killed first.
+                    // Basic.DoubleSwitch is killed first, then every Dog process, this one included.
+                    Process[] sBasicProcess = Process.GetProcessesByName("Basic.DoubleSwitch");
+                    for (int i = 0; i < sBasicProcess.Length; i++)
+                    {
+                        sBasicProcess[i].Kill();
+                    }
+
                     Process[] sBasicDogProcess = Process.GetProcessesByName("Basic.DoubleSwitch.Dog");
                     for (int i = 0; i < sBasicDogProcess.Length; i++)
                     {
                         sBasicDogProcess[i].Kill();
 
-                    }
-
-                    Process[] sBasicProcess = Process.GetProcessesByName("Basic.DoubleSwitch");
-                    for (int i = 0; i < sBasicProcess.Length; i++)
-                    {
-                        sBasicProcess[i].Kill();
                     }
                 }
 
