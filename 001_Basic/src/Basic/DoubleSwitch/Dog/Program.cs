@@ -58,7 +58,7 @@ namespace Basic.DoubleSwitch.Dog
                     if (sProcess.Length < 1)
                     {
                         Process p = new Process();
-                        string path = Application.StartupPath + "\\Basic.DoubleSwitch.exe";
+                        string path = System.IO.Path.Combine(Application.StartupPath, "Basic.DoubleSwitch.exe");
                         p.StartInfo = new ProcessStartInfo(path);
 
                         p.EnableRaisingEvents = true;
