@@ -130,6 +130,17 @@ namespace Basic.DoubleSwitch.Tests
             return pids;
         }
 
+        /// <summary>
+        /// 用 gcc 编译一个一直运行的本机程序 dir/name（供 PFilePath 列出），返回程序中写法的路径
+        /// </summary>
+        public static string NativeProgram(string dir, string name)
+        {
+            string c = Path.Combine(dir, "prog.c");
+            File.WriteAllText(c, "#include <unistd.h>\nint main(void) { for (;;) pause(); }\n");
+            Run("gcc", "-o " + Path.Combine(dir, name) + " " + c);
+            return dir + "\\" + name;
+        }
+
         public static void Run(string file, string args)
         {
             using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false }))
