@@ -68,6 +68,27 @@ namespace Basic.DoubleSwitch.Tests
         }
 
         [Fact]
+        public void GetConfigBuildsBothConnectionStringsAndSetConfigKeepsIsdbbackup()
+        {
+            string ini = Path.Combine(System.Windows.Forms.Application.StartupPath, "BackConfig.ini");
+            Assert.False(File.Exists(ini), "测试需要 StartupPath 下没有 BackConfig.ini");
+            File.WriteAllText(ini, "[Database]\r\nserver=127.0.0.1\r\nbserver=10.0.0.9\r\ndb=basic\r\nuser=basic\r\npass=basic\r\n[Backupdb]\r\nisdbbackup=1\r\n");
+            try
+            {
+                ConfigClass.GetConfig();
+                Assert.Equal("1", ConfigClass.isdbbackup);
+                Assert.Equal("Server=10.0.0.9;Database=basic;User ID=basic;Password=basic", ConfigClass.BackConStr);
+                Assert.Equal(1, new DbHelper { DbType = DbType.MySql, ConnectionString = ConfigClass.MainConStr }.ExecuteDataTable("select 1", null).Rows.Count);
+                ConfigClass.SetConfig();
+                Assert.Equal("1", MFuncClass.SysClass.IniReadValue("Backupdb", "isdbbackup", ini));
+            }
+            finally
+            {
+                File.Delete(ini);
+            }
+        }
+
+        [Fact]
         public void DbStateReadsReadOnlyAsMirroringStateAndMinusOneWhileTheServerIsDown()
         {
             using (Proxy proxy = new Proxy(18971))

@@ -16,21 +16,21 @@ namespace Basic.DoubleSwitch.Tests
             public readonly Node A;
             public readonly Node B;
 
-            public Pair(string isAutoIP3)
+            public Pair(string isAutoIP3, params string[] settings)
             {
                 Sh("ip netns del dsA; ip netns del dsB; ip netns add dsA && ip netns add dsB"
                     + " && ip link add vethA netns dsA type veth peer name vethB netns dsB"
                     + " && ip -n dsA addr add 10.77.0.1/24 dev vethA && ip -n dsB addr add 10.77.0.2/24 dev vethB"
                     + " && ip -n dsA link set lo up && ip -n dsB link set lo up"
                     + " && ip -n dsA link set vethA up && ip -n dsB link set vethB up");
-                A = Make("1", "dsprogA.exe", isAutoIP3);
-                B = Make("2", "dsprogB.exe", isAutoIP3);
+                A = Make("1", "dsprogA.exe", isAutoIP3, settings);
+                B = Make("2", "dsprogB.exe", isAutoIP3, settings);
             }
 
-            private static Node Make(string zbj, string prog, string isAutoIP3)
+            private static Node Make(string zbj, string prog, string isAutoIP3, string[] settings)
             {
-                Node node = new Node("BackupZbj=" + zbj, "IP1=10.77.0.1", "IP2=10.77.0.2", "IP3=10.77.0.3", "IPMask=255.255.255.0",
-                    "isAutoIP3=" + isAutoIP3, "Port1=8901", "Port2=8902", "NetworkErrorTimeOut=5", "OpenTimeOut=10", "CloseTimeOut=3");
+                Node node = new Node(new[] { "BackupZbj=" + zbj, "IP1=10.77.0.1", "IP2=10.77.0.2", "IP3=10.77.0.3", "IPMask=255.255.255.0",
+                    "isAutoIP3=" + isAutoIP3, "Port1=8901", "Port2=8902", "NetworkErrorTimeOut=5", "OpenTimeOut=10", "CloseTimeOut=3" }.Concat(settings).ToArray());
                 SysClass.IniWriteValue("Backupdb", "PFilePath", Node.NativeProgram(node.Dir, prog), node.Ini);
                 return node;
             }
@@ -152,6 +152,28 @@ namespace Basic.DoubleSwitch.Tests
                 Assert.True(Node.WaitFor(() => pair.A.Log().Contains("检测到公共IP已存在，将无法正常启动应用程序!"), 40));
                 Assert.False(Runs(pair.A, "dsprogA.exe"));
                 Assert.False(HasIP3("dsA"));
+            }
+        }
+    
+        [Fact]
+        public void NodeMakesItsReadOnlyDatabaseWritableWhenTheConnectionToThePeerIsLost()
+        {
+            // 命名空间中的节点经 unix 套接字连接 MariaDB
+            Basic.Framework.DataAccess.DbHelper db = new Basic.Framework.DataAccess.DbHelper { DbType = Basic.Framework.DataAccess.DbType.MySql, ConnectionString = "Server=127.0.0.1;User ID=basic;Password=basic" };
+            db.ExecuteNonQuery("set global read_only=1");
+            try
+            {
+                using (Pair pair = new Pair("0", "isdbbackup=1", "server=/run/mysqld/mysqld.sock", "bserver=/run/mysqld/mysqld.sock"))
+                {
+                    pair.A.Start(netns: "dsA");
+                    Assert.True(Node.WaitFor(() => pair.A.Read("BackUpWorkState") == "6", 40));
+                    Assert.True(Node.WaitFor(() => Convert.ToInt32(db.ExecuteDataTable("select @@global.read_only", null).Rows[0][0]) == 0, 10));
+                    Assert.Contains("主机连接中断/网络中断，将本机状态置为非只读...", pair.A.Log());
+                }
+            }
+            finally
+            {
+                db.ExecuteNonQuery("set global read_only=0");
             }
         }
     }

@@ -20,6 +20,15 @@ namespace Basic.DoubleSwitch.Tests
 
         public readonly string Dir;
         public Process Process;
+        private readonly System.Text.StringBuilder output = new System.Text.StringBuilder();
+
+        /// <summary>
+        /// 程序的标准输出与错误输出
+        /// </summary>
+        public string Output
+        {
+            get { lock (output) { return output.ToString(); } }
+        }
 
         /// <param name="settings">"键=值"，替换 BackConfig.ini 中同名键的行</param>
         public Node(params string[] settings)
@@ -59,8 +68,8 @@ namespace Basic.DoubleSwitch.Tests
                 info.EnvironmentVariables["DISPLAY"] = ":99";
             }
             Process = Process.Start(info);
-            Process.OutputDataReceived += (s, e) => { };
-            Process.ErrorDataReceived += (s, e) => { };
+            Process.OutputDataReceived += (s, e) => { lock (output) { output.AppendLine(e.Data); } };
+            Process.ErrorDataReceived += (s, e) => { lock (output) { output.AppendLine(e.Data); } };
             Process.BeginOutputReadLine();
             Process.BeginErrorReadLine();
             return this;

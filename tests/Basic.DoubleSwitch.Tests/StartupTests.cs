@@ -31,6 +31,11 @@ namespace Basic.DoubleSwitch.Tests
                 Assert.Contains(message, node.Log());
                 Assert.True(Listens(ip, port));
                 Assert.False(node.Process.HasExited);
+                // 关闭窗口：停止各管理器并结束进程
+                Assert.Equal(1, X11.Close("双机热备"));
+                Assert.True(node.Process.WaitForExit(10000));
+                Assert.Equal(0, node.Process.ExitCode);
+                Assert.DoesNotContain("Exception", node.Output);
             }
         }
 
@@ -43,8 +48,13 @@ namespace Basic.DoubleSwitch.Tests
                 System.Threading.Thread.Sleep(6000);
                 Assert.False(Listens("127.0.0.1", 18953));
                 Assert.DoesNotContain("开始监听双机状态", node.Log());
-                Assert.Equal("", node.Log("Error"));
                 Assert.False(node.Process.HasExited);
+                // 未创建管理器，关闭窗口时不停止它们，正常退出
+                Assert.Equal(1, X11.Close("双机热备"));
+                Assert.True(node.Process.WaitForExit(10000));
+                Assert.Equal(0, node.Process.ExitCode);
+                Assert.DoesNotContain("Exception", node.Output);
+                Assert.Equal("", node.Log("Error"));
             }
         }
     }
