@@ -113,6 +113,15 @@ namespace Basic.Framework.Utils.Net.TCP.Client
                 _connecting = false;
             }
             OnConnected?.Invoke(this, new NetEventArgs(s));
+            ReceiveUntilClosed(s, buffersize, e => DataArrive?.Invoke(this, e));
+            Drop(s);
+        }
+
+        /// <summary>
+        /// 接收数据直到对端断开或出错，每次收到的字节交给 arrive
+        /// </summary>
+        internal static void ReceiveUntilClosed(Socket s, int buffersize, Action<DataArriveEventArgs> arrive)
+        {
             try
             {
                 byte[] buf = new byte[buffersize];
@@ -121,13 +130,12 @@ namespace Basic.Framework.Utils.Net.TCP.Client
                 {
                     byte[] data = new byte[n];
                     Buffer.BlockCopy(buf, 0, data, 0, n);
-                    DataArrive?.Invoke(this, new DataArriveEventArgs(s, data));
+                    arrive(new DataArriveEventArgs(s, data));
                 }
             }
             catch (Exception)
             {
             }
-            Drop(s);
         }
 
         private void Drop(Socket s)

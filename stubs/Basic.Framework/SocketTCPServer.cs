@@ -63,20 +63,7 @@ namespace Basic.Framework.Utils.Net.TCP.Server
 
         private void ReceiveLoop(Socket client)
         {
-            try
-            {
-                byte[] buf = new byte[buffersize];
-                int n;
-                while ((n = client.Receive(buf)) > 0)
-                {
-                    byte[] data = new byte[n];
-                    Buffer.BlockCopy(buf, 0, data, 0, n);
-                    DataArrive?.Invoke(this, new DataArriveEventArgs(client, data));
-                }
-            }
-            catch (Exception)
-            {
-            }
+            SocketTCPClient.ReceiveUntilClosed(client, buffersize, e => DataArrive?.Invoke(this, e));
             lock (_clients) { _clients.Remove(client); }
             client.Close();
             OnClientDisconnected?.Invoke(this, new NetEventArgs(client));
