@@ -14,7 +14,6 @@ namespace Basic.Framework.Utils.Net.TCP.Server
     /// </summary>
     public class SocketTCPServer
     {
-        public event NetEventHandler OnClientConnected;
         public event NetEventHandler OnClientDisconnected;
         public event DataArriveEventHandler DataArrive;
 
@@ -54,7 +53,6 @@ namespace Basic.Framework.Utils.Net.TCP.Server
                     return;
                 }
                 lock (_clients) { _clients.Add(client); }
-                OnClientConnected?.Invoke(this, new NetEventArgs(client));
                 Thread thread = new Thread(() => ReceiveLoop(client));
                 thread.IsBackground = true;
                 thread.Start();
