@@ -57,7 +57,10 @@ namespace Basic.DoubleSwitch.Tests
             Assert.True(SysClass.TextIsNum("", false, false));
             Assert.True(SysClass.TextIsNum("123", false, true));
             Assert.False(SysClass.TextIsNum("1.5", false, true));
-            Assert.True(SysClass.TextIsNum("--1..2", true, true));
+            Assert.True(SysClass.TextIsNum("-1.5", true, true));
+            Assert.False(SysClass.TextIsNum("--1..2", true, true));
+            Assert.False(SysClass.TextIsNum("-", true, true));
+            Assert.False(SysClass.TextIsNum(".", true, true));
 
             Assert.True(SysClass.NumValidata("+12", 0));
             Assert.False(SysClass.NumValidata("-12", 0));

@@ -217,8 +217,8 @@ namespace MFuncClass
             num = "0123456789";
             if (IsFloat)
             {
-                // This checks characters only, so "--1..2" passes; a sign is allowed at any
-                // position.
+                // Beside the character check below, the text must read as one number, so a lone
+                // sign or dot and repeated signs or dots fail.
                 num = "-0123456789.";
             }
 
@@ -229,7 +229,8 @@ namespace MFuncClass
                     return false;
                 }
             }
-            return true;
+            double d;
+            return !IsFloat || double.TryParse(str, System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out d);
         }
 
         public static void WriteByte(byte[] buf)
