@@ -35,7 +35,9 @@ namespace Basic.DoubleSwitch
 
         }
         /// <summary>
-        /// Repeated calls are ignored while running, so only one send thread exists at a time.
+        /// Repeated calls are ignored while running, and a Start after Stop waits for the old
+        /// thread, so only one send thread exists at a time. The links stopped by Stop are made
+        /// anew.
         /// </summary>
         public void Start()
         {
@@ -43,6 +45,12 @@ namespace Basic.DoubleSwitch
             {
                 return;
             }
+            if (m_NetSendThread != null)
+            {
+                m_NetSendThread.Join();
+            }
+            client = null;
+            server = null;
             _isRun = true;
             m_NetSendThread = new Thread(NetSendThread);
             m_NetSendThread.Priority = ThreadPriority.Lowest;
@@ -103,10 +111,10 @@ namespace Basic.DoubleSwitch
                        
                         if (backup == "1")
                         {
-                            if (client == null)
+                            if (client == null || server == null)
                             {
-                                // Setup is retried each second for as long as the client could not
-                                // be created.
+                                // Setup is retried each second for as long as the client or the
+                                // server could not be created.
                                 NetWorkStart();
                             }
                             // If the controlled program is not running, the center is marked as
@@ -270,6 +278,7 @@ namespace Basic.DoubleSwitch
                             catch (Exception ex)
                             {
                                 Program.InfoErr("启动备机服务端失败:" + ex.Message + "\r\n" + ex.StackTrace);
+                                server = null;
                             }
                             #endregion
                         }
@@ -311,6 +320,7 @@ namespace Basic.DoubleSwitch
                             catch (Exception ex)
                             {
                                 Program.InfoErr("启动主机服务端失败:" + ex.Message + "\r\n" + ex.StackTrace);
+                                server = null;
                             }
                             #endregion
                         }

@@ -60,6 +60,39 @@ namespace Basic.DoubleSwitch.Tests
         }
 
         [Fact]
+        public void NetSendListensOnceItsPortIsFreedAndAgainAfterARestart()
+        {
+            ConfigClass.isbackup = "1";
+            ConfigClass.BackupZbj = "1";
+            ConfigClass.dbabnormalchg = "0";
+            ConfigClass.IP1 = "127.0.0.1";
+            ConfigClass.IP2 = "127.0.0.2";
+            ConfigClass.Port1 = "18933";
+            ConfigClass.Port2 = "18934";
+            BackUpMainClass.progmagClass = new ProgSwitchClass();
+            NetSendClass netsend = new NetSendClass();
+            // 端口被占用时监听失败，空出后每秒的重试中监听成功
+            TcpListener other = new TcpListener(IPAddress.Parse("127.0.0.1"), 18933);
+            other.Start();
+            netsend.Start();
+            try
+            {
+                System.Threading.Thread.Sleep(2000);
+                other.Stop();
+                Assert.True(Node.WaitFor(() => StartupTests.Listens("127.0.0.1", 18933), 10));
+                // 停止后再启动，重新监听
+                netsend.Stop();
+                Assert.True(Node.WaitFor(() => !StartupTests.Listens("127.0.0.1", 18933), 5));
+                netsend.Start();
+                Assert.True(Node.WaitFor(() => StartupTests.Listens("127.0.0.1", 18933), 10));
+            }
+            finally
+            {
+                netsend.Stop();
+            }
+        }
+
+        [Fact]
         public void RunningNodeSendsOneFrameASecondToItsPeer()
         {
             TcpListener peer = new TcpListener(IPAddress.Parse("127.0.0.2"), 18942);

@@ -5,7 +5,7 @@ namespace Basic.DoubleSwitch.Tests
 {
     public class StartupTests
     {
-        private static bool Listens(string ip, int port)
+        internal static bool Listens(string ip, int port)
         {
             try
             {
