@@ -25,6 +25,8 @@ namespace Basic.DoubleSwitch
             if (_isRun)
                 return;
 
+            if (m_DBStateThread != null)
+                m_DBStateThread.Join();
             _isRun = true;
             m_DBStateThread = new Thread(new ThreadStart(DBStateThread));
             m_DBStateThread.Priority = ThreadPriority.Lowest;

@@ -35,11 +35,13 @@ namespace Basic.DoubleSwitch
 
         public void Start()
         {
-            // A second call while running is ignored. After Stop, a new Start can create a second
-            // thread while the old one is still finishing its last sleep.
+            // A second call while running is ignored. After Stop, a new Start waits for the old
+            // thread to finish its last sleep, so only one loop runs.
             if (_isRun)
                 return;
 
+            if (m_DBSwitchThread != null)
+                m_DBSwitchThread.Join();
             _isRun = true;
             if (dbhelper.DbType == DbType.SqlServer)
             {
@@ -110,9 +112,8 @@ namespace Basic.DoubleSwitch
                         //第四优先级 6:与对端设备网络中断but对端设备存活  执行手工镜像
                         else if (BackUpMainClass.progmagClass.monitoringState == MonitoringState.ConnectInterruption)
                         {
-                            // The connection is pointed at the peer here and is not set back in
-                            // this loop, so later ticks in any state keep using the peer's
-                            // connection.
+                            // The connection is pointed at the peer for this switch only and set
+                            // back to this host's database afterwards.
                             if (ConfigClass.BackupZbj == "1")
                             {
                                 dbhelper.ConnectionString = ConfigClass.BackConStr;
@@ -122,6 +123,7 @@ namespace Basic.DoubleSwitch
                                 dbhelper.ConnectionString = ConfigClass.MainConStr;
                             }
                             ManualSwitch("与" + mirrorIP + "连接中断，执行数据库切换");
+                            dbhelper.ConnectionString = ConfigClass.BackupZbj == "1" ? ConfigClass.MainConStr : ConfigClass.BackConStr;
                         }
                         //第五优先级 4：对端设备网络中断 强制切换
                         else if (BackUpMainClass.progmagClass.monitoringState == MonitoringState.NetworkInterruptionIpOn)

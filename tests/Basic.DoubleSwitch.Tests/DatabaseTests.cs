@@ -157,6 +157,59 @@ namespace Basic.DoubleSwitch.Tests
         }
 
         [Fact]
+        public void SqlServerSwitchUsesThePeerOnlyWhileTheConnectionIsInterrupted()
+        {
+            // 两个只接受连接就关闭的端口代替主库与备库，记下各自被连接的次数
+            int[] hits = new int[2];
+            TcpListener[] dbs = { new TcpListener(IPAddress.Loopback, 18977), new TcpListener(IPAddress.Loopback, 18978) };
+            for (int i = 0; i < 2; i++)
+            {
+                int n = i;
+                dbs[n].Start();
+                new Thread(() =>
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            dbs[n].AcceptTcpClient().Close();
+                            Interlocked.Increment(ref hits[n]);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }) { IsBackground = true }.Start();
+            }
+            ConfigClass.dbtype = "mssql";
+            ConfigClass.MainConStr = "Server=127.0.0.1,18977;Database=basic;User ID=basic;Password=basic";
+            ConfigClass.BackConStr = "Server=127.0.0.1,18978;Database=basic;User ID=basic;Password=basic";
+            Program.MainMirroringRole = 1;
+            Program.MainMirroringState = 4;
+            BackUpMainClass.progmagClass = new ProgSwitchClass();
+            BackUpMainClass.progmagClass.monitoringState = MonitoringState.ConnectInterruption;
+            DBSwitchClass dbswitch = new DBSwitchClass();
+            dbswitch.Start();
+            try
+            {
+                // 连接中断：在备机的库上执行切换
+                Assert.True(Node.WaitFor(() => hits[1] > 0, 10));
+                Assert.Equal(0, hits[0]);
+                // 网络恢复：镜像恢复回到本机（主机）的库
+                Program.MainMirroringState = 0;
+                BackUpMainClass.progmagClass.monitoringState = MonitoringState.NetworkRecovery;
+                Assert.True(Node.WaitFor(() => hits[0] > 0, 10));
+            }
+            finally
+            {
+                dbswitch.Stop();
+                dbs[0].Stop();
+                dbs[1].Stop();
+                Thread.Sleep(1000);
+            }
+        }
+
+        [Fact]
         public void UnreachableDatabaseMeansProgramsNotRunningAndBlocksProgramRun()
         {
             ConfigClass.dbabnormalchg = "1";
