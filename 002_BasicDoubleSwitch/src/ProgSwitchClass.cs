@@ -73,10 +73,15 @@ namespace Basic.DoubleSwitch
         /// </summary>
         public void Start()
         {
-            // A second Start while running does nothing, so only one monitor thread exists.
+            // A second Start while running does nothing, and a Start after Stop waits for the old
+            // loop to end, so only one monitor thread exists.
             if (_isRun)
             {
                 return;
+            }
+            if (m_ExeRunThread != null)
+            {
+                m_ExeRunThread.Join();
             }
             _isRun = true;
             m_ExeRunThread = new Thread(ExeRunThread);
@@ -198,7 +203,7 @@ namespace Basic.DoubleSwitch
                           
                             if (RemotePortFlag == 0)
                             {
-                                Program.main.pictureBox1.Image = Basic.DoubleSwitch.Properties.Resources.正常;
+                                Program.main.pictureBox1.BeginInvoke((Action)(() => { Program.main.pictureBox1.Image = Basic.DoubleSwitch.Properties.Resources.正常; }));
                                 // Programs were running here and an exit was flagged: release the
                                 // shared IP and close, so the peer can take over.
                                 if (Program.ProgExitFlag == true && Program.ProgState == true)
@@ -337,7 +342,7 @@ namespace Basic.DoubleSwitch
                             else if (RemotePortFlag >= iNworkErrorTimeout)
                             {
                                 monitoringState = MonitoringState.ConnectInterruption;
-                                Program.main.pictureBox1.Image = Basic.DoubleSwitch.Properties.Resources.异常;
+                                Program.main.pictureBox1.BeginInvoke((Action)(() => { Program.main.pictureBox1.Image = Basic.DoubleSwitch.Properties.Resources.异常; }));
                                 setlb_stateText("连接中断！", Color.Red);
 
                                 if (IsStartCenter == false)
@@ -351,7 +356,7 @@ namespace Basic.DoubleSwitch
                         }
                         else if (LocalPortFlag >= iNworkErrorTimeout)
                         {
-                            Program.main.pictureBox1.Image = Basic.DoubleSwitch.Properties.Resources.异常;
+                            Program.main.pictureBox1.BeginInvoke((Action)(() => { Program.main.pictureBox1.Image = Basic.DoubleSwitch.Properties.Resources.异常; }));
                             setlb_stateText("网络中断！", Color.Red);
                             //判断IP地址是否正常
                             if (getIPState(LocalIP))
@@ -549,6 +554,7 @@ namespace Basic.DoubleSwitch
 
                                 myp.StartInfo = new System.Diagnostics.ProcessStartInfo(s);
                                 myp.Start();
+                                myp.Dispose();
                             }
                         }
                         else
@@ -576,7 +582,11 @@ namespace Basic.DoubleSwitch
         public void ProgramCloseRunTread()
         {
             // Runs the close on its own thread because ProgramClose can block for CloseTimeOut
-            // seconds or more.
+            // seconds or more; while one close still runs, no second one is started.
+            if (m_ExeCloseThread != null && m_ExeCloseThread.IsAlive)
+            {
+                return;
+            }
             m_ExeCloseThread = new Thread(ProgramClose);
             m_ExeCloseThread.Priority = ThreadPriority.Normal;
             m_ExeCloseThread.Start();
@@ -910,6 +920,10 @@ namespace Basic.DoubleSwitch
             {
                 Program.InfoErr("IsServiceStart获取服务的运行状态出错：" + ex.Message + "\r\n" + ex.StackTrace);
                 return false;
+            }
+            finally
+            {
+                sc.Dispose();
             }
         }
 

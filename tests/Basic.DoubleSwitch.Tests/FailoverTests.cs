@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using MFuncClass;
 using Xunit;
 
@@ -155,6 +157,40 @@ namespace Basic.DoubleSwitch.Tests
             }
         }
     
+        [Fact]
+        public void ACloseStillWaitingForItsProgramsIsNotStartedASecondTime()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "dsclose-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(dir);
+            ConfigClass.CloseTimeOut = "2";
+            ConfigClass.isAutoIP3 = "0";
+            ConfigClass.dbabnormalchg = "0";
+            ProgSwitchClass prog = new ProgSwitchClass();
+            prog.ProgRunList.Clear();
+            prog.ProgRunList.Add(Node.NativeProgram(dir, "dsclose.exe"));
+            Node.Run("sh", "-c \"" + Path.Combine(dir, "dsclose.exe") + " &\"");
+            try
+            {
+                Assert.True(Node.WaitFor(() => prog.ProgIsRun(), 5));
+                // 本机IP不可用时每个监测周期都要求关闭：上一次关闭仍在等待时不再开启新的关闭线程
+                prog.ProgramCloseRunTread();
+                Thread first = prog.m_ExeCloseThread;
+                Thread.Sleep(1000);
+                prog.ProgramCloseRunTread();
+                Assert.Same(first, prog.m_ExeCloseThread);
+                Assert.True(first.Join(10000));
+                Assert.True(Node.WaitFor(() => !prog.ProgIsRun(), 5));
+            }
+            finally
+            {
+                Node.Run("pkill", "-9 dsclose");
+                prog.m_ExeCloseThread?.Join(10000);
+                // 关闭标记写在 StartupPath 下的 BackConfig.ini
+                File.Delete(Path.Combine(System.Windows.Forms.Application.StartupPath, "BackConfig.ini"));
+                Directory.Delete(dir, true);
+            }
+        }
+
         [Fact]
         public void NodeMakesItsReadOnlyDatabaseWritableWhenTheConnectionToThePeerIsLost()
         {
