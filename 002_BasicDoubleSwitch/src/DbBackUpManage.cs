@@ -31,6 +31,7 @@ namespace Basic.DoubleSwitch
             _isRun = true;
             m_DbBackUpThread = new Thread(new ThreadStart(DbBackUpThread));
             m_DbBackUpThread.Priority = ThreadPriority.Lowest;
+            m_DbBackUpThread.IsBackground = true;
             m_DbBackUpThread.Start();
         }
 

@@ -39,10 +39,12 @@ namespace Basic.DoubleSwitch
             _isRun = true;
             m_SyncLogThread = new Thread(new ThreadStart(ClearSyncLog));
             m_SyncLogThread.Priority = ThreadPriority.Lowest;
+            m_SyncLogThread.IsBackground = true;
             m_SyncLogThread.Start();
 
             m_SyncDebugThread = new Thread(new ThreadStart(ClearDebugLog));
             m_SyncDebugThread.Priority = ThreadPriority.Lowest;
+            m_SyncDebugThread.IsBackground = true;
             m_SyncDebugThread.Start();
         }
 
@@ -83,7 +85,8 @@ namespace Basic.DoubleSwitch
                 {
                     Basic.Framework.Utils.Log.LogHelper.Error("清除mysql同步日志失败,详细信息" + ex.Message + ex.StackTrace);
                 }
-                // Stop is noticed only after this hour-long sleep ends.
+                // Stop is noticed only after this hour-long sleep ends; as a background thread
+                // it does not keep the process alive meanwhile.
                 Thread.Sleep(60 * 60 * 1000);
             }
         }
@@ -105,10 +108,13 @@ namespace Basic.DoubleSwitch
                             foreach (DirectoryInfo month in allmonth)
                             {
                                 // Expects root\<year>\<folder>, where the folder name starts with
-                                // yyyyMMdd. A name shorter than 8 characters or not a date throws
-                                // and ends this hour's whole sweep.
+                                // yyyyMMdd. A name shorter than 8 characters or not a date is
+                                // skipped.
+                                if (month.Name.Length < 8)
+                                    continue;
                                 time = month.Name.Substring(0, 4) + "-" + month.Name.Substring(4, 2) + "-" + month.Name.Substring(6, 2);
-                                dt = DateTime.Parse(time);
+                                if (!DateTime.TryParse(time, out dt))
+                                    continue;
                                 ts = DateTime.Now - dt;
                                 // Age is counted in 30-day months. With a setting of 2, a folder
                                 // 61 days old (2.03) is deleted but one 60 days old (2.0) is kept.
