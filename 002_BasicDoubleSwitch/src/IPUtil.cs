@@ -78,6 +78,10 @@ namespace Basic.DoubleSwitch
                             inPar["SubnetMask"] = MaskList;//设置子网掩码
                             ManagementBaseObject outPar = mo.InvokeMethod("EnableStatic", inPar, null);
                             UInt32 ret = (UInt32)outPar["returnValue"];
+                            if (ret != 0)
+                            {
+                                Program.InfoErr("重新设置指定IP的IP地址列表失败，当前IP" + IP + ",返回值" + ret);
+                            }
                         }
                         catch (Exception ex)
                         {
@@ -127,6 +131,7 @@ namespace Basic.DoubleSwitch
             try {                
                 System.Net.NetworkInformation.Ping ping = new System.Net.NetworkInformation.Ping();
                 System.Net.NetworkInformation.PingReply pingstatus = ping.Send(strIP, timeOut);
+                ping.Dispose();
                 if (pingstatus.Status == System.Net.NetworkInformation.IPStatus.Success)
                 {
                     return true;
@@ -240,7 +245,7 @@ namespace Basic.DoubleSwitch
                     Int64 Len = Marshal.SizeOf(typeof(IP_ADAPTER_INFO));
                     IntPtr pAdapterInfo = Marshal.AllocHGlobal(new IntPtr(Len));
                     Len = Marshal.SizeOf(typeof(IP_ADDR_STRING));
-                    IntPtr pAddrStr = Marshal.AllocHGlobal(new IntPtr(Len));
+                    IntPtr pAddrStr = IntPtr.Zero;
                     int eerr = GetAdaptersInfo(pAdapterInfo, ref Len);
                     switch (eerr)
                     {
@@ -270,8 +275,7 @@ namespace Basic.DoubleSwitch
                                         if (Tmp2.IpAddress.Address == SrcIp)
                                         {
                                             // Parse throws on a malformed NewIp or IpMask. The
-                                            // outer catch swallows it, so the method ends silently
-                                            // with nothing added.
+                                            // outer catch logs it, and nothing is added.
                                             System.Net.IPAddress myIp = System.Net.IPAddress.Parse(NewIp);
                                             System.Net.IPAddress myIpMask = System.Net.IPAddress.Parse(IpMask);
                                             int NTEC = 0;
@@ -334,7 +338,10 @@ namespace Basic.DoubleSwitch
                     }
                     Marshal.FreeHGlobal(pAdapterInfo);
                 }
-                catch (Exception) { }
+                catch (Exception ex)
+                {
+                    Program.InfoErr("AddIP" + ex.Message);
+                }
             } 
             #endregion
 
@@ -354,7 +361,7 @@ namespace Basic.DoubleSwitch
                     Int64 Len = Marshal.SizeOf(typeof(IP_ADAPTER_INFO));
                     IntPtr pAdapterInfo = Marshal.AllocHGlobal(new IntPtr(Len));
                     Len = Marshal.SizeOf(typeof(IP_ADDR_STRING));
-                    IntPtr pAddrStr = Marshal.AllocHGlobal(new IntPtr(Len));
+                    IntPtr pAddrStr = IntPtr.Zero;
                     int eerr = GetAdaptersInfo(pAdapterInfo, ref Len);
                     IP_ADDR_STRING AddrStr;
                     // Stays -1 if ip is on no adapter.
@@ -441,7 +448,7 @@ namespace Basic.DoubleSwitch
                     Int64 Len = Marshal.SizeOf(typeof(IP_ADAPTER_INFO));
                     IntPtr pAdapterInfo = Marshal.AllocHGlobal(new IntPtr(Len));
                     Len = Marshal.SizeOf(typeof(IP_ADDR_STRING));
-                    IntPtr pAddrStr = Marshal.AllocHGlobal(new IntPtr(Len));
+                    IntPtr pAddrStr = IntPtr.Zero;
                     int eerr = GetAdaptersInfo(pAdapterInfo, ref Len);
                     switch (eerr)
                     {
