@@ -69,20 +69,20 @@ namespace Basic.DoubleSwitch
 
         private void mssqlDBSwitchThread()
         {
-            String mirrorIP = string.Empty;
+            String mirrorHost = string.Empty;
             String currentHost = string.Empty;
             // "1" marks this host as 主机. Any other value is treated as 备机.
             if (ConfigClass.BackupZbj == "1")
             {
                 dbhelper.ConnectionString = ConfigClass.MainConStr;
                 currentHost = "主机";
-                mirrorIP = "备机";
+                mirrorHost = "备机";
             }
             else
             {
                 dbhelper.ConnectionString = ConfigClass.BackConStr;
                 currentHost = "备机";
-                mirrorIP = "主机";
+                mirrorHost = "主机";
             }            
             while (_isRun)
             {
@@ -122,13 +122,13 @@ namespace Basic.DoubleSwitch
                             {
                                 dbhelper.ConnectionString = ConfigClass.MainConStr;
                             }
-                            ManualSwitch("与" + mirrorIP + "连接中断，执行数据库切换");
+                            ManualSwitch("与" + mirrorHost + "连接中断，执行数据库切换");
                             dbhelper.ConnectionString = ConfigClass.BackupZbj == "1" ? ConfigClass.MainConStr : ConfigClass.BackConStr;
                         }
                         //第五优先级 4：对端设备网络中断 强制切换
                         else if (BackUpMainClass.progmagClass.monitoringState == MonitoringState.NetworkInterruptionIpOn)
                         {
-                            ForcedSwitch("与" + mirrorIP + "网络中断，执行数据库强制切换");
+                            ForcedSwitch("与" + mirrorHost + "网络中断，执行数据库强制切换");
                         }
                     }
                     catch (Exception ex)
@@ -282,19 +282,19 @@ namespace Basic.DoubleSwitch
         {
             // MySQL has no mirroring commands, so switching here means toggling global read_only
             // on the server chosen below.
-            string mirrorIP = string.Empty;
+            string mirrorHost = string.Empty;
             String currentHost = string.Empty;
             if (ConfigClass.BackupZbj == "1")
             {
                 dbhelper.ConnectionString = ConfigClass.MainConStr;
                 currentHost = "主机";
-                mirrorIP = "备机";
+                mirrorHost = "备机";
             }
             else
             {
                 dbhelper.ConnectionString = ConfigClass.BackConStr;
                 currentHost = "备机";
-                mirrorIP = "主机";
+                mirrorHost = "主机";
             }
             while (_isRun)
             {

@@ -123,12 +123,12 @@ namespace Basic.DoubleSwitch
 
                 int iRetryCount = 3;// 失败最大重试次数
                 int iCurrentCount = 0; //当前重试次数
-                int iNworkErrorTimeout = 10;
+                int iNetworkErrorTimeout = 10;
                 // A missing or non-numeric setting falls back to 10 cycles of about one second
                 // each.
-                if (!int.TryParse(ConfigClass.NetworkErrorTimeOut,out iNworkErrorTimeout))
+                if (!int.TryParse(ConfigClass.NetworkErrorTimeOut,out iNetworkErrorTimeout))
                 {
-                    iNworkErrorTimeout = 10;
+                    iNetworkErrorTimeout = 10;
                 }
 
                 // "1" means this node is the main site; any other value is treated as the standby.
@@ -215,7 +215,7 @@ namespace Basic.DoubleSwitch
 
                                     //如果应用程序已经 退出 ，则关闭虚拟IP
                                     IPUtil.IpHlpApi.ClearIP(LocalIP);
-                                    ProgramCloseRunTread();
+                                    ProgramCloseRunThread();
 
                                     // Waits OpenTimeOut seconds after starting the close before
                                     // checking whether anything is still running.
@@ -333,13 +333,13 @@ namespace Basic.DoubleSwitch
                                                 Program.InfoShow("检测到主机应用程序已启动，将关闭备机应用程序...");
                                                 Program.InfoDebug("检测到主机应用程序已启动，将关闭备机应用程序...");
 
-                                                ProgramCloseRunTread();
+                                                ProgramCloseRunThread();
                                             }
                                         }
                                     }
                                 }
                             }
-                            else if (RemotePortFlag >= iNworkErrorTimeout)
+                            else if (RemotePortFlag >= iNetworkErrorTimeout)
                             {
                                 monitoringState = MonitoringState.ConnectInterruption;
                                 Program.main.pictureBox1.BeginInvoke((Action)(() => { Program.main.pictureBox1.Image = Basic.DoubleSwitch.Properties.Resources.异常; }));
@@ -354,7 +354,7 @@ namespace Basic.DoubleSwitch
                                 }
                             }
                         }
-                        else if (LocalPortFlag >= iNworkErrorTimeout)
+                        else if (LocalPortFlag >= iNetworkErrorTimeout)
                         {
                             Program.main.pictureBox1.BeginInvoke((Action)(() => { Program.main.pictureBox1.Image = Basic.DoubleSwitch.Properties.Resources.异常; }));
                             setlb_stateText("网络中断！", Color.Red);
@@ -398,7 +398,7 @@ namespace Basic.DoubleSwitch
                                 Program.InfoDebug("本机IP不能正常工作，退出监测的应用程序");
 
                                 //关闭虚拟IP，退出应用程序
-                                ProgramCloseRunTread();
+                                ProgramCloseRunThread();
                             }
                         }
                         // The state is written only when the key already holds a value; an empty
@@ -579,7 +579,7 @@ namespace Basic.DoubleSwitch
         /// <summary>
         /// 关闭应用程序 开启线程
         /// </summary>
-        public void ProgramCloseRunTread()
+        public void ProgramCloseRunThread()
         {
             // Runs the close on its own thread because ProgramClose can block for CloseTimeOut
             // seconds or more; while one close still runs, no second one is started.
@@ -748,7 +748,7 @@ namespace Basic.DoubleSwitch
                 // reach a node that is shutting down.
                 if (ConfigClass.isAutoIP3 == "1")
                 {
-                    ClearIP4();
+                    ReleaseIP3();
                 }
 
                 Program.InfoDebug("关闭监测应用程序-应用程序关闭成功");
@@ -761,9 +761,9 @@ namespace Basic.DoubleSwitch
             }
         }
         /// <summary>
-        /// 清除IP4
+        /// 清除本机持有的公共IP（IP3）
         /// </summary>
-        public void ClearIP4()
+        public void ReleaseIP3()
         {
             string LocalIP, CommonIP;
             bool IfClear = false;
@@ -778,7 +778,7 @@ namespace Basic.DoubleSwitch
             CommonIP = ConfigClass.IP3;
             // Checks whether this machine holds the shared address itself, unlike a ping, which
             // any holder answers.
-            if (GetLocalIP(CommonIP))
+            if (IsLocalIP(CommonIP))
             {
                 IPUtil.IpHlpApi.ClearIP(LocalIP);
                 IfClear = true;
@@ -788,7 +788,7 @@ namespace Basic.DoubleSwitch
             {
                 int i = 0;
                 // Retries the removal every 2 seconds; after 6 more tries it logs and gives up.
-                while (GetLocalIP(CommonIP))
+                while (IsLocalIP(CommonIP))
                 {
                     IPUtil.IpHlpApi.ClearIP(LocalIP);
                     i += 1;
@@ -802,11 +802,11 @@ namespace Basic.DoubleSwitch
             }
         }
         /// <summary>
-        /// 获取当前IP地址
+        /// 本机网卡上是否有该IP地址
         /// </summary>
         /// <param name="IP"></param>
         /// <returns></returns>
-        private bool GetLocalIP(string IP)
+        private bool IsLocalIP(string IP)
         {
             // Returns true when any interface carries the address, whatever its state; errors give
             // false.
@@ -968,9 +968,9 @@ namespace Basic.DoubleSwitch
                 // reachable.
                 if (ConfigClass.dbabnormalchg == "1")
                 {
-                    int iRetyCount = 3;
+                    int iRetryCount = 3;
                     int iCurrentCount = 0;
-                    while (iCurrentCount <= iRetyCount)
+                    while (iCurrentCount <= iRetryCount)
                     {
                         iCurrentCount += 1;
                         if (ConfigClass.BackupZbj == "2")
@@ -985,7 +985,7 @@ namespace Basic.DoubleSwitch
                             {
 
                                 // Pushes the counter past the limit to end the retry loop.
-                                iCurrentCount = iCurrentCount + iRetyCount;
+                                iCurrentCount = iCurrentCount + iRetryCount;
                             }
                         }
                         else
@@ -999,7 +999,7 @@ namespace Basic.DoubleSwitch
                             else
                             {
 
-                                iCurrentCount = iCurrentCount + iRetyCount;
+                                iCurrentCount = iCurrentCount + iRetryCount;
                             }
                         }
                     }

@@ -16,7 +16,7 @@ namespace Basic.DoubleSwitch
     {
 
         // 监听线程连接
-        private Thread m_NetConnetThread;
+        private Thread m_NetConnectThread;
         /// <summary>
         /// Controls the reconnect loop; Stop clears it, and the loop exits after at most one more
         /// 500 ms sleep.
@@ -70,7 +70,7 @@ namespace Basic.DoubleSwitch
         /// <param name="e"></param>
         void socket_OnDisconnected(object sender, NetEventArgs e)
         {
-            // The only action on disconnect is logging; the reconnect loop in m_NetConnetClass
+            // The only action on disconnect is logging; the reconnect loop in NetConnectThread
             // notices the lost link within 500 ms.
             Console.WriteLine("与服务器断开连接:" + _connectId);      
         }
@@ -174,15 +174,15 @@ namespace Basic.DoubleSwitch
             _isRun = true;
             // Calling Start twice starts a second reconnect thread while the first is still
             // running.
-            m_NetConnetThread = new Thread(new ThreadStart(m_NetConnetClass));
-            m_NetConnetThread.Priority = ThreadPriority.Lowest;
-            m_NetConnetThread.Start();
+            m_NetConnectThread = new Thread(new ThreadStart(NetConnectThread));
+            m_NetConnectThread.Priority = ThreadPriority.Lowest;
+            m_NetConnectThread.Start();
         }
 
         /// <summary>
         /// 网络连接线程方法
         /// </summary>
-        public void m_NetConnetClass()
+        public void NetConnectThread()
         {
             while (_isRun)
             {

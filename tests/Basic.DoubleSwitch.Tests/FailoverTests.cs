@@ -173,10 +173,10 @@ namespace Basic.DoubleSwitch.Tests
             {
                 Assert.True(Node.WaitFor(() => prog.ProgIsRun(), 5));
                 // 本机IP不可用时每个监测周期都要求关闭：上一次关闭仍在等待时不再开启新的关闭线程
-                prog.ProgramCloseRunTread();
+                prog.ProgramCloseRunThread();
                 Thread first = prog.m_ExeCloseThread;
                 Thread.Sleep(1000);
-                prog.ProgramCloseRunTread();
+                prog.ProgramCloseRunThread();
                 Assert.Same(first, prog.m_ExeCloseThread);
                 Assert.True(first.Join(10000));
                 Assert.True(Node.WaitFor(() => !prog.ProgIsRun(), 5));
