@@ -41,7 +41,7 @@ namespace Basic.DoubleSwitch
             System.Text.StringBuilder temp = new System.Text.StringBuilder(255);
             // A 255-character buffer truncates longer values. A missing key or file yields the
             // default passed here.
-            int i = GetPrivateProfileString(Section, Key, "", temp, 255, filepath);
+            GetPrivateProfileString(Section, Key, "", temp, 255, filepath);
             return temp.ToString();
         }
 
@@ -87,7 +87,7 @@ namespace Basic.DoubleSwitch
                         {
                             // A failure is only logged, and the loop goes on to the remaining
                             // adapters.
-                            Program.InfoErr("重新设置指定IP的IP地址列表失败，当前IP" + IP + "," + ex.Message.ToString()+"\r\n"+ex.StackTrace);
+                            Program.InfoErr("重新设置指定IP的IP地址列表失败，当前IP" + IP + "," + ex.Message+"\r\n"+ex.StackTrace);
                         }
                     }
                 }
@@ -278,10 +278,7 @@ namespace Basic.DoubleSwitch
                                             // outer catch logs it, and nothing is added.
                                             System.Net.IPAddress myIp = System.Net.IPAddress.Parse(NewIp);
                                             System.Net.IPAddress myIpMask = System.Net.IPAddress.Parse(IpMask);
-                                            int NTEC = 0;
-                                            int NTEI = 0;
-                                            IntPtr n1 = new IntPtr(NTEC);
-                                            IntPtr n2 = new IntPtr(NTEI);
+                                            IntPtr n1, n2;
                                             AddIPAddress((int)myIp.Address, (int)myIpMask.Address, Index, out n1, out n2);
                                             // Break leaves only the address loop. Later adapters
                                             // are still scanned, and any other adapter holding
@@ -318,10 +315,7 @@ namespace Basic.DoubleSwitch
                                 {
                                     System.Net.IPAddress myIp = System.Net.IPAddress.Parse(NewIp);
                                     System.Net.IPAddress myIpMask = System.Net.IPAddress.Parse(IpMask);
-                                    int NTEC = 0;
-                                    int NTEI = 0;
-                                    IntPtr n1 = new IntPtr(NTEC);
-                                    IntPtr n2 = new IntPtr(NTEI);
+                                    IntPtr n1, n2;
                                     AddIPAddress((int)myIp.Address, (int)myIpMask.Address, Index, out n1, out n2);
                                     break;
                                 }

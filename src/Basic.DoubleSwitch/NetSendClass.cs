@@ -78,7 +78,6 @@ namespace Basic.DoubleSwitch
             try
             {
                 int timeout = 0;
-                int timeout1 = 0;
                 // Frame layout: [0] running flag based on timeout, [1] current ProgIsRun result,
                 // [2..9] local time, [10..17] local IPv4 address.
                 byte[] byteTCP = new byte[18];
@@ -94,12 +93,9 @@ namespace Basic.DoubleSwitch
                 var addrbyte = BitConverter.GetBytes(addr);
                 Buffer.BlockCopy(addrbyte, 0, byteTCP, 10, addrbyte.Length);
 
-                int ticks = Environment.TickCount;
-
                 // The role is read once. If isbackup is not "1", the loop only sleeps and nothing
                 // is sent.
                 string backup = ConfigClass.isbackup;
-                TimeSpan ts;
 
                 NetWorkStart();
                 
@@ -144,11 +140,11 @@ namespace Basic.DoubleSwitch
                                 byteTCP[0] = 0;
                             if (BackUpMainClass.progmagClass.ProgIsRun())
                             {
-                                byteTCP[1] = Convert.ToByte(1);
+                                byteTCP[1] = 1;
                             }
                             else
                             {
-                                byteTCP[1] = Convert.ToByte(0);                                
+                                byteTCP[1] = 0;
                             }
                             
 

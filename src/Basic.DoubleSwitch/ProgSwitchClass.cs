@@ -549,10 +549,7 @@ namespace Basic.DoubleSwitch
                             {
 
                                 myp = new System.Diagnostics.Process();
-                                string s = "" + ProgRunList[i].ToString() + "";
-
-
-                                myp.StartInfo = new System.Diagnostics.ProcessStartInfo(s);
+                                myp.StartInfo = new System.Diagnostics.ProcessStartInfo(ProgRunList[i]);
                                 myp.Start();
                                 myp.Dispose();
                             }
@@ -561,7 +558,7 @@ namespace Basic.DoubleSwitch
                         {
                             // Any non-empty entry without ".exe" is treated as a Windows service
                             // name.
-                            StartService(ProgRunList[i].ToString());
+                            StartService(ProgRunList[i]);
                         }
                     }
                 }
@@ -621,7 +618,7 @@ namespace Basic.DoubleSwitch
                         {
                             // Service entries are always listed, running or not, so a configured
                             // service alone makes progList non-empty and starts the wait loop.
-                            progList.Add(ProgRunList[i].ToString());
+                            progList.Add(ProgRunList[i]);
                         }
                     }
                 }
@@ -710,11 +707,11 @@ namespace Basic.DoubleSwitch
                                             string progName = "";
                                             if (!progList[i].Contains(".exe"))
                                             {
-                                                progName = progList[i].ToString() + ".exe";
+                                                progName = progList[i] + ".exe";
                                             }
                                             else
                                             {
-                                                progName = progList[i].ToString();
+                                                progName = progList[i];
                                             }
                                             // The name is put into a shell command line, so
                                             // entries holding shell metacharacters are skipped
@@ -954,7 +951,7 @@ namespace Basic.DoubleSwitch
                         }
                         else
                         {
-                            ExeName = ProgRunList[i].ToString();
+                            ExeName = ProgRunList[i];
                             if (IsServiceStart(ExeName) == false)
                             {
                                 flag = false;
@@ -1038,7 +1035,7 @@ namespace Basic.DoubleSwitch
                         }
                         else
                         {
-                            ExeName = ProgRunList[i].ToString();
+                            ExeName = ProgRunList[i];
                             if (IsServiceStart(ExeName))
                             {
                                 flag = false;

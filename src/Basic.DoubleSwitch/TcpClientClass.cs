@@ -141,12 +141,11 @@ namespace Basic.DoubleSwitch
                     return;
                 }
                 // A null message throws here and is only logged by the catch below.
-                byte[] msg = message;
-                byte[] bt = new byte[msg.Length + 3];
+                byte[] bt = new byte[message.Length + 3];
                 bt[0] = 250;
                 bt[1] = 250;
                 bt[2] = 250;
-                Buffer.BlockCopy(msg, 0, bt, 3, msg.Length);
+                Buffer.BlockCopy(message, 0, bt, 3, message.Length);
                 socket.Send(bt);
             }
             catch (Exception ex)

@@ -39,7 +39,7 @@ namespace MFuncClass
             System.Text.StringBuilder temp = new System.Text.StringBuilder(2048);
             // The default "" is returned when the section, key or file is missing, so callers
             // cannot tell a missing value from an empty one.
-            int i = GetPrivateProfileString(Section, Key, "", temp, 2048, filepath);
+            GetPrivateProfileString(Section, Key, "", temp, 2048, filepath);
             return temp.ToString();
         }
         //写入到INI文件
