@@ -49,17 +49,17 @@ namespace Basic.DoubleSwitch
         public static String isbackup = String.Empty;
 
         /// <summary>
-        /// 得到是否自动备份接口
+        /// 是否开启数据库切换功能
         /// </summary>
         public static String isdbbackup = String.Empty;
 
         /// <summary>
-        /// ini配置文件路径
+        /// 监测的应用程序，以|分隔，不含.exe的为Windows服务
         /// </summary>
         public static String PFilePath = String.Empty;
 
         /// <summary>
-        /// 主辅Ip切换断线重连时间间隔
+        /// 本机角色：1为主机，2为备机
         /// </summary>
         public static String BackupZbj = String.Empty;
 
@@ -84,7 +84,7 @@ namespace Basic.DoubleSwitch
         public static String isAutoIP3 = String.Empty;
 
         /// <summary>
-        /// 备用ip
+        /// 公共IP（IP3）的子网掩码
         /// </summary>
         public static String IPMask = String.Empty;
 
@@ -114,7 +114,7 @@ namespace Basic.DoubleSwitch
         public static String OpenTimeOut = String.Empty;
 
         /// <summary>
-        /// 数据库类型SqlServer、Oracle
+        /// 数据库类型：mysql，其余按SqlServer
         /// </summary>
         public static String dbtype = String.Empty;
 
@@ -170,8 +170,7 @@ namespace Basic.DoubleSwitch
         public static void GetConfig()
         {
 
-            // Every key is read from BackConfig.ini beside the executable; PFilePath is not used
-            // for this path.
+            // Every key is read from BackConfig.ini beside the executable.
             ConfigClass.server = MFuncClass.SysClass.IniReadValue("Database", "server", Application.StartupPath + "\\BackConfig.ini");
             ConfigClass.bserver = MFuncClass.SysClass.IniReadValue("Database", "bserver", Application.StartupPath + "\\BackConfig.ini");
             ConfigClass.db = MFuncClass.SysClass.IniReadValue("Database", "db", Application.StartupPath + "\\BackConfig.ini");

@@ -131,7 +131,7 @@ namespace Basic.DoubleSwitch
                                 BackUpMainClass.progmagClass.IsStartCenter = true;
                                 Program.ProgExitFlag = false;
                             }
-                            // This mirrors the ProgIsRun call above. The call at 120 is a separate
+                            // This mirrors the ProgIsRun call above. The call below is a separate
                             // check, so the two bytes can differ if the program state changes
                             // between the calls.
                             if (timeout > 0)
